@@ -58,7 +58,7 @@ public static class Program {
  public static void LaunchBrowser(InstallConfig c) {
   if (!IsElevated) Process.Start(new ProcessStartInfo(Path.Combine(c.AppFolder, "Wave.exe")){UseShellExecute = false, WorkingDirectory = c.AppFolder});
  }
- public static bool Uninstall { get { return false; } }
+ public static bool Uninstall { get { return Path.GetFileName(Assembly.GetExecutingAssembly().Location).StartsWith("Wave-Uninstall", StringComparison.OrdinalIgnoreCase); } }
  [STAThread]
  public static int Main(string[] args) {
   try {
