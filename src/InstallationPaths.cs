@@ -72,7 +72,7 @@ namespace Wave
       {
         if (string.IsNullOrWhiteSpace(text) || !Path.IsPathRooted(text)) return false;
         var full = Trimmed(text);
-        return full.Length > 0 && !string.Equals(full, Path.GetPathRoot(full).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), StringComparison.OrdinalIgnoreCase);
+        return full.Length > 0 && !string.Equals(full, Trimmed(Path.GetPathRoot(full)), StringComparison.OrdinalIgnoreCase);
       }
       catch (Exception)
       {
