@@ -261,9 +261,9 @@ namespace WaveSetup
       // With no custom folder, the scope's default folder is used.
       AppFolder = custom ?? (MachineWide ? InstallationPaths.Machine : InstallationPaths.Legacy);
       DesktopFolder = Environment.GetFolderPath(MachineWide ? Environment.SpecialFolder.CommonDesktopDirectory : Environment.SpecialFolder.Desktop);
-      // Shortcut folders follow the scope: the common desktop and Start menu for machine-wide
-      // installs, the user's own otherwise, with a Wave subfolder for Start menu entries.
-      StartMenuFolder = Path.Combine(Environment.GetFolderPath(MachineWide ? Environment.SpecialFolder.CommonStartMenu : Environment.SpecialFolder.Programs), "Wave");
+      // Shortcut folders follow the scope: the common desktop and Start menu Programs folder for
+      // machine-wide installs, the user's own otherwise, with a Wave subfolder for Start menu entries.
+      StartMenuFolder = Path.Combine(Environment.GetFolderPath(MachineWide ? Environment.SpecialFolder.CommonPrograms : Environment.SpecialFolder.Programs), "Wave");
     }
   }
 }
