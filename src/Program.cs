@@ -145,8 +145,8 @@ public static class Program {
    }
    // Without --silent, the setup window drives the install.
    if (args.Contains("--silent")) { if (Uninstall) Remove(c); else Install(c, null); return 0; }
-   var appWindow = new System.Windows.Application();
-   return appWindow.Run(new InstallWindow(c, Uninstall));
+   var application = new System.Windows.Application();
+   return application.Run(new InstallWindow(c, Uninstall));
   } catch (Exception ex) {
    // With --test-root the full exception, including its stack trace, goes to stderr. Otherwise
    // only the message is written.
