@@ -445,7 +445,7 @@ public static class Program {
    // Wave.exe is reused and saved over.
    while (File.Exists(file)) {
     dynamic existing = shell.CreateShortcut(file);
-    string existingTarget = ((string)existing.TargetPath);
+    string existingTarget = existing.TargetPath;
     System.Runtime.InteropServices.Marshal.FinalReleaseComObject(existing);
     if (string.Equals(existingTarget, target, StringComparison.OrdinalIgnoreCase)) break;
     attempt++; file = Path.Combine(folder, attempt == 1 ? "Wave Browser.lnk" : "Wave Browser (" + attempt + ").lnk");
@@ -464,7 +464,7 @@ public static class Program {
  static void RemoveShortcut(string file, string expected) {
   if (!File.Exists(file)) return;
   dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
-  try { dynamic link = shell.CreateShortcut(file); string actual = ((string)link.TargetPath); System.Runtime.InteropServices.Marshal.FinalReleaseComObject(link); if (string.Equals(actual, expected, StringComparison.OrdinalIgnoreCase)) File.Delete(file); }
+  try { dynamic link = shell.CreateShortcut(file); string actual = link.TargetPath; System.Runtime.InteropServices.Marshal.FinalReleaseComObject(link); if (string.Equals(actual, expected, StringComparison.OrdinalIgnoreCase)) File.Delete(file); }
   finally { System.Runtime.InteropServices.Marshal.FinalReleaseComObject(shell); }
  }
  /// <summary>
