@@ -321,8 +321,7 @@ public static class Program {
   // A shared install needs administrator rights, so an elevated silent copy does all the work. Any
   // nonzero exit code becomes a generic failure.
   if (c.RequiresElevation) {
-   var exit = RunElevated(new[] { "--silent", "--machine-install" }.Concat(c.DirArgs).ToArray());
-   if (exit != 0) throw new InvalidOperationException("Установка не завершена. Закрой Wave, проверь свободное место и повтори попытку.");
+   if (RunElevated(new[] { "--silent", "--machine-install" }.Concat(c.DirArgs).ToArray()) != 0) throw new InvalidOperationException("Установка не завершена. Закрой Wave, проверь свободное место и повтори попытку.");
    if (progress != null) progress(1);
    return;
   }
